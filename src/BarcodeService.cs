@@ -252,6 +252,29 @@ namespace H1xSDK
 		     public string szNewPassword;
         }
 
+        /// <summary>
+        /// Names the one field of BCR_STATUS that an UpdateSettings call writes.
+        /// </summary>
+        public enum BCR_SETTINGS_MASK : uint
+        {
+            ENABLE_MODULE = MASK_MODULE_ENABLE,
+            ENABLE_KEYBHOOK = MASK_KEYHOOK_ENABLE,
+            TRIGGER_BUTTON = MASK_TRIGGER_KEY,
+            READ_MODE = MASK_READ_MODE,
+            GOOD_SOUND_FILE = MASK_SOUND_FILE,
+            READ_GOOD_SOUND = MASK_SOUND_ENABLE,
+            BARCODE_TYPE = MASK_BCTYPE
+        }
+
+        /// <summary>
+        /// The on and off values of ModuleEnable, KeyboardHook and GoodReadSound.
+        /// </summary>
+        public enum BCR_ENABLE : uint
+        {
+            BCR_ENABLE_WITHOUT_TRIGGER = 0,
+            BCR_ENABLE_WITH_TRIGGER = 1
+        }
+
         #endregion
         
         #region internal constructors
@@ -422,10 +445,6 @@ namespace H1xSDK
                 }
 
                 Marshal.PtrToStructure(inbuf, bcrStatus);
-
-                // Only the low byte of the module type is kept, so 0x1234 becomes 0x34.
-                bcrStatus.BcrModuleType &= 0xFF;
-                    
             }
             finally
             {
@@ -460,7 +479,7 @@ namespace H1xSDK
                     IntPtr.Zero);
 
 
-                if (success)
+                if (!success)
                 {
                     return ReturnValues.ERR_DEVICE_IO;
                 }
@@ -515,7 +534,7 @@ namespace H1xSDK
                     IntPtr.Zero);
 
 
-                if (success)
+                if (!success)
                 {
                     return ReturnValues.ERR_DEVICE_IO;
                 }
@@ -557,7 +576,7 @@ namespace H1xSDK
                     ref bytesReturned,
                     IntPtr.Zero);
 
-                if (success)
+                if (!success)
                 {
                     return ReturnValues.ERR_DEVICE_IO;
                 }
@@ -594,7 +613,7 @@ namespace H1xSDK
                     ref bytesReturned, 
                     IntPtr.Zero);
 
-                if (success)
+                if (!success)
                 {
                     return ReturnValues.ERR_DEVICE_IO;
                 }
