@@ -138,6 +138,7 @@ typedef struct
 static struct
 {
     int started;
+    int open;
     BCR_STATUS status;
     char password[MAX_PASS + 1];
     char optionFile[MAX_PATH];
@@ -392,11 +393,14 @@ HANDLE CreateFile(const uint16_t *lpFileName, DWORD dwDesiredAccess, DWORD dwSha
         return INVALID_HANDLE_VALUE;
     if (!device.started)
         start_device();
+    device.open = 1;
     return DEVICE_HANDLE;
 }
 
 BOOL CloseHandle(HANDLE hObject)
 {
+    if (hObject == DEVICE_HANDLE)
+        device.open = 0;
     return hObject == DEVICE_HANDLE || hObject == EVENT_HANDLE;
 }
 
@@ -405,7 +409,7 @@ BOOL DeviceIoControl(HANDLE hDevice, DWORD dwIoControlCode, void *lpInBuffer, DW
 {
     DWORD result = SUCCESS;
 
-    if (hDevice != DEVICE_HANDLE)
+    if (hDevice != DEVICE_HANDLE || !device.open)
         return FALSE;
 
     switch (dwIoControlCode)
@@ -493,7 +497,7 @@ BOOL ReadFile(HANDLE hFile, void *lpBuffer, int nNumberOfBytesToRead, DWORD *lpN
 {
     size_t length = device.readLength;
 
-    if (hFile != DEVICE_HANDLE)
+    if (hFile != DEVICE_HANDLE || !device.open)
         return FALSE;
     if (length > (size_t)nNumberOfBytesToRead)
         length = (size_t)nNumberOfBytesToRead;

@@ -100,10 +100,10 @@ namespace H1xSDK.Tests
             BarcodeDevice device = new BarcodeDevice();
             ScanBarcode scanBarcode = new ScanBarcode();
             List<string> barcodes = new List<string>();
-            int ownThread = Thread.CurrentThread.ManagedThreadId;
+            int handlerThread = 0;
             scanBarcode.BarcodeDataReceived += delegate
             {
-                Assert.Equal(ownThread, Thread.CurrentThread.ManagedThreadId);
+                handlerThread = Thread.CurrentThread.ManagedThreadId;
                 byte[] barcodeBuffer = new byte[64];
                 int length = scanBarcode.ReadBarcodeData(barcodeBuffer);
                 // An earlier ScanBarcode's Dispose leaves the driver's event set: that wake-up reads nothing.
@@ -118,6 +118,7 @@ namespace H1xSDK.Tests
             device.TriggerRelease();
             Assert.True(Pump(() => barcodes.Count == 2, 5000));
             Assert.Equal(new[] { "4006381333931", "HELLO-H1X" }, barcodes);
+            Assert.Equal(Thread.CurrentThread.ManagedThreadId, handlerThread);
 
             File.AppendAllText(scans, "0123456789\n");
             device.BarcodeReaderEnabled = false;
