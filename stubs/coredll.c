@@ -172,13 +172,13 @@ static int name_is(const uint16_t *name, const char *ascii)
     return *name == 0 && *ascii == '\0';
 }
 
-/* A path as the library sends it: backslashes stand for slashes. */
-static void to_unix_path(char *path, const char *windowsPath, size_t size)
+/* Copies a path, turning one separator into the other: the library's paths use backslashes. */
+static void copy_path(char *path, const char *from, size_t size, char separator, char replacement)
 {
-    snprintf(path, size, "%s", windowsPath);
+    snprintf(path, size, "%s", from);
     for (char *c = path; *c != '\0'; c++)
-        if (*c == '\\')
-            *c = '/';
+        if (*c == separator)
+            *c = replacement;
 }
 
 static void set_defaults(void)
@@ -306,6 +306,7 @@ static DWORD run_update(const BCR_FW *fw)
     char path[MAX_PATH];
     char *chunk;
     long size;
+    long chunkSize;
     long sent = 0;
     FILE *file;
 
@@ -315,7 +316,7 @@ static DWORD run_update(const BCR_FW *fw)
         return FWFINAL_WRONG_PASSWORD;
     if (report(fw->hWnd, WM_BCR_FW_CHK_FILE, 0))
         return FWFINAL_CANCELLED;
-    to_unix_path(path, fw->UpdateFile, sizeof path);
+    copy_path(path, fw->UpdateFile, sizeof path, '\\', '/');
     file = fopen(path, "rb");
     if (file == NULL)
         return FWFINAL_FILE_OPEN_FAILED;
@@ -333,10 +334,11 @@ static DWORD run_update(const BCR_FW *fw)
         fclose(file);
         return FWFINAL_CANCELLED;
     }
-    chunk = malloc((size + 3) / 4);
+    chunkSize = (size + 3) / 4;
+    chunk = malloc(chunkSize);
     while (sent < size)
     {
-        size_t read = fread(chunk, 1, (size + 3) / 4, file);
+        size_t read = fread(chunk, 1, chunkSize, file);
         if (read == 0)
             break;
         sent += (long)read;
@@ -375,7 +377,7 @@ static DWORD set_options(const BCR_CustomOptionSetting *setting)
     FILE *file;
     size_t length;
 
-    to_unix_path(path, setting->szOPFile, sizeof path);
+    copy_path(path, setting->szOPFile, sizeof path, '\\', '/');
     file = fopen(path, "rb");
     if (file == NULL)
         return ERR_FILE_DOES_NOT_EXIST;
@@ -459,10 +461,7 @@ BOOL DeviceIoControl(HANDLE hDevice, DWORD dwIoControlCode, void *lpInBuffer, DW
         memset(setting, 0, sizeof *setting);
         setting->dwSize = sizeof *setting;
         setting->dwMask = 1;
-        snprintf(setting->szOPFile, MAX_PATH, "%s", device.optionFile);
-        for (char *c = setting->szOPFile; *c != '\0'; c++)
-            if (*c == '/')
-                *c = '\\';
+        copy_path(setting->szOPFile, device.optionFile, MAX_PATH, '/', '\\');
         *lpBytesReturned = sizeof *setting;
         return TRUE;
     }
