@@ -81,6 +81,12 @@ namespace H1xSDK
         internal BarcodeService.BCR_STATUS _bcrStatus = new BarcodeService.BCR_STATUS();
 
         nint oldWndProc = 0;
+
+        /// <summary>
+        /// The hidden window's handle, read once on the constructing thread, so the finalizer can
+        /// put the window procedure back without touching the form.
+        /// </summary>
+        nint _hMessageWindow = 0;
         #endregion
 
         /// <summary>
@@ -98,7 +104,8 @@ namespace H1xSDK
             newWndProc = new NativeWin32.WndProc(WindowProc);
             // Reading Handle creates the hidden window. Its handle is what UpdateFirmware passes
             // to the service as the message target.
-            oldWndProc = NativeWin32.SetWindowLong(_messageForm.Handle, NativeWin32.GWL_WNDPROC, Marshal.GetFunctionPointerForDelegate(newWndProc));
+            _hMessageWindow = _messageForm.Handle;
+            oldWndProc = NativeWin32.SetWindowLong(_hMessageWindow, NativeWin32.GWL_WNDPROC, Marshal.GetFunctionPointerForDelegate(newWndProc));
 
             // Fills the cache that ModuleVersion and ModuleType read. Those two never refresh it
             // themselves.
@@ -137,13 +144,21 @@ namespace H1xSDK
             return NativeWin32.CallWindowProc(oldWndProc, hwnd, msg, wParam, lParam);
         }
         
+        /// <summary>
+        /// The form belongs to the thread that made it, so the finalizer thread only puts the
+        /// window procedure back, before the delegate behind it is collected.
+        /// </summary>
         ~BarcodeDevice()
         {
-            Dispose();
+            NativeWin32.SetWindowLong(_hMessageWindow, NativeWin32.GWL_WNDPROC, oldWndProc);
         }
 
         public void Dispose()
         {
+            // A second call finds the form disposed and does nothing.
+            if (_messageForm.IsDisposed)
+                return;
+
             // Puts the original procedure back before the form is disposed.
             NativeWin32.SetWindowLong(_messageForm.Handle, NativeWin32.GWL_WNDPROC, oldWndProc);
 

@@ -351,8 +351,9 @@ namespace H1xSDK
                         ref bytesReturned, 
                         IntPtr.Zero);
 
-
-                    eventName = Marshal.PtrToStringUni(outBuf);
+                    // On failure the buffer holds no name, and the empty name stays.
+                    if (success)
+                        eventName = Marshal.PtrToStringUni(outBuf);
                 }
                 finally
                 {
@@ -822,10 +823,11 @@ namespace H1xSDK
             IntPtr outbuff = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(uint)));
 
             uint returnValue = (uint)0;
+            bool success;
 
             try
             {
-                bool success = NativeWin32.DeviceIoControl(
+                success = NativeWin32.DeviceIoControl(
                     _hBcrService,
                     BCR_IOCTL_CUSTOM_SETOPTIONS,
                     inbuf, 
@@ -843,9 +845,9 @@ namespace H1xSDK
                 Marshal.FreeHGlobal(outbuff);
             }
 
-            // Only a driver result of 1 counts as success and is returned cast to ReturnValues.
-            // Any other value becomes ERR_DEVICE_IO.
-            if (returnValue != 1)
+            // Only a driver result of 1 from a call that succeeded counts as success and is
+            // returned cast to ReturnValues. Anything else becomes ERR_DEVICE_IO.
+            if (!success || returnValue != 1)
             {
                 return ReturnValues.ERR_DEVICE_IO;
             }

@@ -82,6 +82,8 @@ namespace H1xSDK
 
             _barcodeEventReaderThread = new Thread(BarcodeEventReaderThread);
             _barcodeEventReaderThread.Name = "barcode event reader";
+            // A background thread does not keep the process alive when the owner never disposes.
+            _barcodeEventReaderThread.IsBackground = true;
 
             _fCloseThread = false;
             // A named, manual-reset event, opened under the name the service reports. It stays

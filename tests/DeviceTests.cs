@@ -26,6 +26,8 @@ namespace H1xSDK.Tests
             Assert.Equal(BarcodeDevice.ModuleTypes.MODULE_2D, device.ModuleType);
 
             device.Dispose();
+            // A second Dispose does nothing.
+            device.Dispose();
         }
 
         [Fact]
@@ -129,6 +131,8 @@ namespace H1xSDK.Tests
 
             Thread readerThread = (Thread)typeof(ScanBarcode).GetField("_barcodeEventReaderThread",
                 BindingFlags.Instance | BindingFlags.NonPublic).GetValue(scanBarcode);
+            // A reader that is never disposed must not keep the program from ending.
+            Assert.True(readerThread.IsBackground);
             scanBarcode.Dispose();
             Assert.True(readerThread.Join(5000));
 
