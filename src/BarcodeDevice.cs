@@ -179,10 +179,10 @@ namespace H1xSDK
         {
             get 
             {
-                ASCIIEncoding foo = new ASCIIEncoding();
+                ASCIIEncoding encoding = new ASCIIEncoding();
                 // The version field is read as 20 ASCII bytes, with trailing '\0' and '\x6'
                 // characters trimmed off.
-                return foo.GetString(_bcrStatus.ModuleVersion, 0, 20).Trim('\0').Trim('\x6'); 
+                return encoding.GetString(_bcrStatus.ModuleVersion, 0, 20).Trim('\0').Trim('\x6'); 
             }
         }
 

@@ -73,7 +73,7 @@ namespace H1xSDK
         public static uint BCR_IOCTL_CUSTOM_SETOPTIONS = CTL_CODE(FILE_DEVICE_BARCODE	, 0x80D,METHOD_BUFFERED,FILE_ANY_ACCESS);
         public static uint BCR_IOCTL_SET_DEFAULT = CTL_CODE(FILE_DEVICE_BARCODE	, 0x80E,METHOD_BUFFERED,FILE_ANY_ACCESS);
         public static uint BCR_IOCTL_CUSTOM_GETOPTIONS = CTL_CODE(FILE_DEVICE_BARCODE	, 0x80F,METHOD_BUFFERED,FILE_ANY_ACCESS);
-        public static uint BCR_IOCTL_READ_HUGH_DATA = CTL_CODE(FILE_DEVICE_BARCODE	, 0x810,METHOD_BUFFERED,FILE_ANY_ACCESS);
+        public static uint BCR_IOCTL_READ_HUGE_DATA = CTL_CODE(FILE_DEVICE_BARCODE	, 0x810,METHOD_BUFFERED,FILE_ANY_ACCESS);
         public static uint BCR_IOCTL_IMAGER_ENABLE = CTL_CODE( FILE_DEVICE_BARCODE	, 0x811,METHOD_BUFFERED,FILE_ANY_ACCESS);
         public static uint BCR_IOCTL_IMAGER_DISABLE = CTL_CODE( FILE_DEVICE_BARCODE	, 0x812,METHOD_BUFFERED,FILE_ANY_ACCESS);
         public static uint BCR_IOCTL_GET_IMAGEDATA= CTL_CODE( FILE_DEVICE_BARCODE	, 0x813,METHOD_BUFFERED,FILE_ANY_ACCESS);
@@ -405,14 +405,12 @@ namespace H1xSDK
         /// </summary>
         public int ReadBarcodeData([Out] byte[] barcodeBuffer)
         {
-            int length = 0;
-            uint readedLength = 0;
+            uint bytesRead = 0;
 
 
-            if(NativeWin32.ReadFile(_hBcrService, barcodeBuffer, barcodeBuffer.Length, ref readedLength, 0))
+            if(NativeWin32.ReadFile(_hBcrService, barcodeBuffer, barcodeBuffer.Length, ref bytesRead, 0))
             {
-                length = (int)readedLength;
-                return length;
+                return (int)bytesRead;
             }
             return 0;
         }
@@ -424,9 +422,9 @@ namespace H1xSDK
         {
             uint bytesReturned = 0;
 
-            IntPtr inbuf = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(BCR_STATUS)));
+            IntPtr outbuff = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(BCR_STATUS)));
 
-            Marshal.StructureToPtr(bcrStatus, inbuf, true);
+            Marshal.StructureToPtr(bcrStatus, outbuff, true);
             try
             {
                 bool success = NativeWin32.DeviceIoControl(
@@ -434,7 +432,7 @@ namespace H1xSDK
                     BCR_IOCTL_GET_STATUS,
                     IntPtr.Zero,
                     0, 
-                    inbuf, 
+                    outbuff, 
                     (uint)Marshal.SizeOf(typeof(BCR_STATUS)),
                     ref bytesReturned, 
                     IntPtr.Zero);
@@ -445,11 +443,11 @@ namespace H1xSDK
                     return false;
                 }
 
-                Marshal.PtrToStructure(inbuf, bcrStatus);
+                Marshal.PtrToStructure(outbuff, bcrStatus);
             }
             finally
             {
-                Marshal.FreeHGlobal(inbuf); 
+                Marshal.FreeHGlobal(outbuff); 
             }
             return true;
         }
