@@ -169,11 +169,11 @@ namespace H1xSDK
 
         #region Barcode device methods
 
-        public event BarcodeDevice.UpdateFwProgressEventHandler UpdateFwProgress;
+        public event UpdateFwProgressEventHandler UpdateFwProgress;
         
-        public event BarcodeDevice.UpdateFwProgressStatusEventHandler UpdateFwProgressStatus;
+        public event UpdateFwProgressStatusEventHandler UpdateFwProgressStatus;
 
-        public event BarcodeDevice.UpdateFwFinalResultEventHandler UpdateFwFinalResult;
+        public event UpdateFwFinalResultEventHandler UpdateFwFinalResult;
 
         public string ModuleVersion
         {
@@ -324,12 +324,12 @@ namespace H1xSDK
             {
                 // With FILE, bcrOptions is also the options file path. With STRING, it is passed
                 // only as the second argument.
-                cos.dwMask = 0x1;
+                cos.dwMask = (uint)MaskOptions.FILE;
                 cos.szOPFile = bcrOptions;
             }
             else
             {
-                cos.dwMask = 0x2;
+                cos.dwMask = (uint)MaskOptions.STRING;
             }
 
             return _barcodeService.SetOptions(cos, bcrOptions);

@@ -55,7 +55,7 @@ namespace H1xSDK
         /// </summary>
         private static uint CTL_CODE(uint DeviceType,uint Function,uint Method,uint Access)
         {
-            return (uint)(((DeviceType) << 16) | ((Access) << 14) | ((Function) << 2) | (Method));
+            return (DeviceType << 16) | (Access << 14) | (Function << 2) | Method;
         }
 
         /// <summary>
@@ -337,17 +337,16 @@ namespace H1xSDK
 
                 try
                 {
-                    // The output length passed here is MASK_SOUND_ENABLE, which equals 0x40 = 64,
-                    // the size of outBuf; keep the two equal if either changes. The name is read
-                    // back as a NUL-terminated UTF-16 string, so 64 bytes hold at most 31
-                    // characters plus the terminator.
+                    // The output length is the size of outBuf; keep the two equal if either
+                    // changes. The name is read back as a NUL-terminated UTF-16 string, so 64
+                    // bytes hold at most 31 characters plus the terminator.
                     bool success = NativeWin32.DeviceIoControl(
                         _hBcrService,
                         BCR_IOCTL_GET_EVENTNAME,
                         IntPtr.Zero,
                         0,
                         outBuf,
-                        MASK_SOUND_ENABLE,
+                        64,
                         ref bytesReturned, 
                         IntPtr.Zero);
 
@@ -464,7 +463,7 @@ namespace H1xSDK
             Marshal.StructureToPtr(bcrStatus, inbuf, false);
 
             IntPtr outbuff = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(uint)));
-            uint returnValue = (uint)0;
+            uint returnValue = 0;
             try
             {
                 bool success = NativeWin32.DeviceIoControl(
@@ -505,11 +504,11 @@ namespace H1xSDK
 
             if (value)
 
-                intValue = (uint)2;
+                intValue = 2;
 
             else
 
-                intValue = (uint)1;
+                intValue = 1;
 
             IntPtr inbuf = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(uint)));
 
@@ -518,7 +517,7 @@ namespace H1xSDK
 
             IntPtr outbuff = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(uint)));
 
-            uint returnValue = (uint)0;
+            uint returnValue = 0;
 
             try
             {
@@ -555,14 +554,14 @@ namespace H1xSDK
         /// </summary>
         public ReturnValues UpdateFirmware(BCR_FW bcrFirmware)
         {
-            uint bytesReturned = new uint();
+            uint bytesReturned = 0;
 
             IntPtr inbuf = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(BCR_FW)));
 
             Marshal.StructureToPtr(bcrFirmware, inbuf, true);
 
             IntPtr outbuff = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(uint)));
-            uint returnValue = (uint)0;
+            uint returnValue = 0;
             try
             {
                 bool success = NativeWin32.DeviceIoControl(
@@ -593,13 +592,13 @@ namespace H1xSDK
 
         public ReturnValues CancelUpdateFirmware()
         {
-            uint bytesReturned = new uint();
+            uint bytesReturned = 0;
 
 
             IntPtr inbuf = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(BCR_FW)));
 
             IntPtr outbuff = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(uint)));
-            uint returnValue = (uint)0;
+            uint returnValue = 0;
             try
             {
                 bool success = NativeWin32.DeviceIoControl(
@@ -743,15 +742,15 @@ namespace H1xSDK
         }
 
         /// <summary>
-        /// bcr_option is changed in place. With MASK_SOUND_FILE, dwMask becomes MASK_MODULE_VER and
+        /// bcr_option is changed in place. With mask STRING, dwMask becomes FILE and
         /// szOPFile points to the temp file, and the caller sees both changes.
         /// </summary>
         public ReturnValues SetOptions(BCR_CustomOptionSetting bcr_option, string option)
         {
 
-            // With MASK_SOUND_FILE, option is the command text. It is written to a file beside the
+            // With mask STRING, option is the command text. It is written to a file beside the
             // current option file, and that file is sent instead.
-            if (bcr_option.dwMask == BarcodeService.MASK_SOUND_FILE)
+            if (bcr_option.dwMask == (uint)BarcodeDevice.MaskOptions.STRING)
             {
                 // Save the command string to a temp config file
 
@@ -789,7 +788,7 @@ namespace H1xSDK
                     return ReturnValues.ERR_FILE_READ_WRITE;
                 }
 
-                bcr_option.dwMask = BarcodeService.MASK_MODULE_VER;
+                bcr_option.dwMask = (uint)BarcodeDevice.MaskOptions.FILE;
                 bcr_option.szOPFile = directory;
             }
 
@@ -820,7 +819,7 @@ namespace H1xSDK
 
             IntPtr outbuff = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(uint)));
 
-            uint returnValue = (uint)0;
+            uint returnValue = 0;
             bool success;
 
             try
@@ -843,9 +842,9 @@ namespace H1xSDK
                 Marshal.FreeHGlobal(outbuff);
             }
 
-            // Only a driver result of 1 from a call that succeeded counts as success and is
+            // Only a driver result of SUCCESS from a call that succeeded counts as success and is
             // returned cast to ReturnValues. Anything else becomes ERR_DEVICE_IO.
-            if (!success || returnValue != 1)
+            if (!success || returnValue != (uint)ReturnValues.SUCCESS)
             {
                 return ReturnValues.ERR_DEVICE_IO;
             }

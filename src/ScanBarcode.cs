@@ -239,12 +239,10 @@ namespace H1xSDK
         {
             get
             {
-                uint temp = _bcrStatus.BarCodeTypeSupport;
-
                 // Bits 8 to 31 of BcrModuleType become bits 0 to 23, and the low byte of
                 // BarCodeTypeSupport becomes bits 24 to 31. For example, 0x00012302 and 0x08 give
                 // 0x123 + 0x08000000.
-                return (BarcodeTypes)(((_bcrStatus.BcrModuleType & 0xFFFFFF00) >> 8) + (temp << 24));
+                return (BarcodeTypes)(((_bcrStatus.BcrModuleType & 0xFFFFFF00) >> 8) + (_bcrStatus.BarCodeTypeSupport << 24));
             }
         }
 
